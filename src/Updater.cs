@@ -98,8 +98,8 @@ internal sealed class Updater
             using (var res = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
             {
                 res.EnsureSuccessStatusCode();
-                await using var src = await res.Content.ReadAsStreamAsync();
-                await using var dst = File.Create(part);
+                using var src = await res.Content.ReadAsStreamAsync();
+                using var dst = File.Create(part);
                 await src.CopyToAsync(dst);
             }
 

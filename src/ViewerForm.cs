@@ -26,7 +26,7 @@ internal sealed class ViewerForm : Form
     FormWindowState _beforeFullScreen;
     TaskCompletionSource? _ready;
 
-    static readonly Uri Server = new("https://app.vendor.example");
+    static readonly Uri Server = new(Product.Server);
 
     public ViewerForm(string? url, string title, string token, string email, bool dark, bool maximize)
     {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.IO.Pipes;
 using System.Security.Cryptography;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -9,7 +10,7 @@ namespace Lorvoria.Desktop
 /// <summary>Lorvoria desktop calls only the platform's HTTPS API (bearer tokens).</summary>
 sealed class ApiClient
 {
-    public const string Server = "https://app.collabhub.example";
+    public static string Server => Environment.GetEnvironmentVariable("LORVORIA_API") ?? "https://app.collabhub.example";
     public static readonly string Version = typeof(ApiClient).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
     readonly HttpClient _http;
@@ -95,8 +96,8 @@ sealed class ApiClient
         using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
         if (!res.IsSuccessStatusCode) throw new InvalidOperationException($"Download failed ({(int)res.StatusCode}).");
         var part = destination + ".part";
-        await using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
-        await using (var dst = File.Create(part)) await src.CopyToAsync(dst, cts.Token).ConfigureAwait(false);
+        using (var src = await res.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
+        using (var dst = File.Create(part)) await src.CopyToAsync(dst, cts.Token).ConfigureAwait(false);
         File.Move(part, destination, overwrite: true);
     }
 
@@ -184,4 +185,58 @@ static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
+}
+
+
+namespace Lorvoria.Desktop
+{
+static class Program
+{
+    static string PipeName => "OptaMeet-" + Environment.UserName;
+
+    /// <summary>
+    /// One app per user: a second launch hands over its <c>optameet:</c> link through the
+    /// pending file, tells the running app to come forward, and exits.
+    /// </summary>
+    [STAThread]
+    static void Main(string[] args)
+    {
+        AppPaths.Ensure();
+        var link = args.FirstOrDefault(a => a.StartsWith("optameet:", StringComparison.OrdinalIgnoreCase));
+        if (link != null) File.WriteAllText(AppPaths.PendingOpen, link);
+        if (TellRunningInstance()) return;
+
+        ApplicationConfiguration.Initialize();
+        var main = new MainForm(args.Contains("--hidden"));
+        ListenForOtherInstances(main);
+        Application.Run(main);
+    }
+
+    static bool TellRunningInstance()
+    {
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            pipe.Connect(500);
+            pipe.WriteByte(1);
+            return true;
+        }
+        catch (Exception e) when (e is TimeoutException or IOException) { return false; }
+    }
+
+    internal static void ListenForOtherInstances(MainForm main)
+    {
+        var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+        new Thread(() =>
+        {
+            while (true)
+            {
+                pipe.WaitForConnection();
+                pipe.ReadByte();
+                pipe.Disconnect();
+                main.BeginInvoke(new Action(main.BringToFrontFromOtherInstance));
+            }
+        }) { IsBackground = true }.Start();
+    }
+}
 }
