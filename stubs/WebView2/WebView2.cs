@@ -7,9 +7,9 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 public class WebView2 : Control
 {
-    readonly Label _address = new() { Dock = DockStyle.Top, Height = 20 };
-    readonly Label _title = new() { Dock = DockStyle.Top, Height = 20 };
-    readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false };
+    readonly Label _address = new() { Dock = DockStyle.Top, Height = 20, UseMnemonic = false };
+    readonly Label _title = new() { Dock = DockStyle.Top, Height = 20, UseMnemonic = false };
+    readonly ListBox _log = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
     readonly TextBox _page = new() { Dock = DockStyle.Bottom };
 
     public WebView2()
