@@ -187,7 +187,6 @@ static class ApplicationConfiguration
     }
 }
 
-
 namespace Lorvoria.Desktop
 {
 static class Program
