@@ -35,7 +35,7 @@ internal static class Native
 
     // ------------------------------------------------------------------ remote control
 
-    /// <summary>The visible, titled top-level windows, with their places on the screen.</summary>
+    /// <summary>The visible, titled top-level windows.</summary>
     public static List<(IntPtr Handle, string Title)> TopLevelWindows()
     {
         var list = new List<(IntPtr, string)>();

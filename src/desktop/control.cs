@@ -8,7 +8,7 @@ namespace Lorvoria.Desktop;
 /// </summary>
 internal sealed class SharedTarget
 {
-    private readonly Rectangle _bounds;
+    private readonly Rectangle _bounds; // a monitor's
     private readonly IntPtr _window;
 
     private SharedTarget(Rectangle bounds, IntPtr window)
@@ -27,7 +27,7 @@ internal sealed class SharedTarget
             "monitor" => Screen.AllScreens.Select(s => new SharedTarget(s.Bounds, IntPtr.Zero)),
             "window" when OperatingSystem.IsWindows() => Native.TopLevelWindows()
                 .Where(x => x.Title == label)
-                .Select(x => new SharedTarget(Native.WindowRect(x.Handle), x.Handle)),
+                .Select(x => new SharedTarget(Rectangle.Empty, x.Handle)),
             _ => Enumerable.Empty<SharedTarget>(),
         };
         var fitting = candidates.Where(c => Fits(c.Bounds.Size, w, h)).ToList();
@@ -153,25 +153,22 @@ internal sealed class ControlPlayer
         var point = target.PointAt(e["x"]?.GetValue<double>() ?? 0, e["y"]?.GetValue<double>() ?? 0);
         var button = e["button"]?.ToString() ?? "left";
         var vk = (ushort)(e["vk"]?.GetValue<int>() ?? 0);
+        var type = e["type"]?.ToString();
         lock (_keys)
         {
-            switch (e["type"]?.ToString())
+            // Pointer events play where they happened.
+            if (type is "move" or "down" or "up" or "wheel") Try(() => Cursor.Position = point);
+            switch (type)
             {
-                case "move":
-                    Try(() => Cursor.Position = point);
-                    break;
                 case "down":
-                    Try(() => Cursor.Position = point);
                     _buttons.Add(button);
                     Try(() => Native.SendMouse(ButtonFlag(button)));
                     break;
                 case "up":
-                    Try(() => Cursor.Position = point);
                     _buttons.Remove(button);
                     Try(() => Native.SendMouse(ButtonFlag(button) << 1));
                     break;
                 case "wheel":
-                    Try(() => Cursor.Position = point);
                     Try(() => Native.SendMouse(Native.Wheel, e["delta"]?.GetValue<int>() ?? 0));
                     break;
                 case "key":
