@@ -204,6 +204,11 @@ static class Program
         var link = args.FirstOrDefault(a => a.StartsWith("optameet:", StringComparison.OrdinalIgnoreCase));
         if (link != null) File.WriteAllText(AppPaths.PendingOpen, link);
         if (TellRunningInstance()) return;
+        if (new Updater().PendingAtStartup() is { } installer && (SettingsStore.Load()["autoUpdate"]?.GetValue<bool>() ?? true))
+        {
+            Updater.Launch(installer, true);
+            return;
+        }
 
         ApplicationConfiguration.Initialize();
         var main = new MainForm(args.Contains("--hidden"));

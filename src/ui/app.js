@@ -209,7 +209,7 @@ const flags = ['closeToTray', 'autoUpdate', 'autoSaveRecordings', 'remoteMaximiz
 function fillSettings(launchAtSignIn) {
   $('theme').value = settings.theme || 'dark';
   $('layout').value = settings.layout === 'slim' ? 'slim' : 'full';
-  for (const k of flags) $(k).checked = !!settings[k];
+  for (const k of flags) $(k).checked = settings[k] == null ? k !== 'closeToTray' : !!settings[k];
   $('launchAtSignIn').checked = !!launchAtSignIn;
 }
 
