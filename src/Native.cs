@@ -51,6 +51,9 @@ internal static class Native
     public static Rectangle WindowRect(IntPtr hwnd) =>
         GetWindowRect(hwnd, out var r) ? Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom) : Rectangle.Empty;
 
+    /// <summary>The window the user is working in, which gets the keyboard's input.</summary>
+    public static IntPtr ForegroundWindow() => GetForegroundWindow();
+
     public const uint KeyUp = 0x0002, Unicode = 0x0004, Wheel = 0x0800;
 
     /// <summary>A mouse button or wheel event at the pointer.</summary>
@@ -78,5 +81,6 @@ internal static class Native
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
     [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr hwnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int max);
+    [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
     [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr hwnd, out Rect rect);
 }

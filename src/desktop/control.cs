@@ -20,6 +20,20 @@ internal sealed class SharedTarget
     /// <summary>Where it is on the screen now: a window is looked up again each time, as it moves.</summary>
     public Rectangle Bounds => _window == IntPtr.Zero ? _bounds : Native.WindowRect(_window);
 
+    /// <summary>Whether keys typed now reach it: the focused window is the shared one, or on the shared monitor.</summary>
+    public bool HasFocus
+    {
+        get
+        {
+            try
+            {
+                var focused = Native.ForegroundWindow();
+                return focused != IntPtr.Zero && (_window == IntPtr.Zero ? Screen.FromHandle(focused).Bounds == _bounds : focused == _window);
+            }
+            catch { return false; }
+        }
+    }
+
     public static SharedTarget? Find(string? kind, string? label, int w, int h, byte[]? thumb)
     {
         var candidates = kind switch
@@ -173,10 +187,13 @@ internal sealed class ControlPlayer
                     break;
                 case "key":
                     var down = e["down"]?.GetValue<bool>() ?? true;
+                    // Keys reach the focused window: outside the shared one, only a key held down is let go of.
+                    if (!target.HasFocus && (down || !_keys.Contains(vk))) break;
                     if (down) _keys.Add(vk); else _keys.Remove(vk);
                     Try(() => Native.SendKey(vk, '\0', down ? 0 : Native.KeyUp));
                     break;
                 case "text":
+                    if (!target.HasFocus) break;
                     foreach (var ch in e["text"]?.ToString() ?? "")
                     {
                         Try(() => Native.SendKey(0, ch, Native.Unicode));
