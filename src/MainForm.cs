@@ -250,7 +250,7 @@ internal sealed class MainForm : Form
                     ["settings"] = _settings.DeepClone(),
                     ["launchAtSignIn"] = SettingsStore.LaunchAtSignIn,
                     ["version"] = ApiClient.Version,
-                    ["server"] = "https://app.lorvoria.com",
+                    ["server"] = Product.Server,
                     ["systemDark"] = Native.SystemUsesDarkTheme(),
                     ["platform"] = "windows",
                     ["product"] = "RenbeLix",
@@ -394,7 +394,7 @@ internal sealed class MainForm : Form
             existing.Activate();
             return;
         }
-        var url = $"https://app.lorvoria.com/remote-launch/{deviceId}?openStartedAt={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
+        var url = $"{Product.Server}/remote-launch/{deviceId}?openStartedAt={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
         var viewer = new ViewerForm(url, $"{name} — Lorvoria Remote", _api.Token, _api.Email ?? "",
             Dark, _settings["remoteMaximized"]?.GetValue<bool>() ?? true);
         _remotes[deviceId] = viewer;

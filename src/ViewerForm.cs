@@ -18,7 +18,7 @@ namespace Lorvoria.Desktop;
 /// </summary>
 internal sealed class ViewerForm : Form
 {
-    readonly WebView2 _web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(7, 11, 20) };
+    readonly WebView2 _web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Product.DarkBackground };
     readonly string? _url;
     readonly string _token, _email;
     readonly bool _dark;
@@ -37,7 +37,7 @@ internal sealed class ViewerForm : Form
         _baseTitle = title;
         Text = title;
         Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
-        BackColor = Color.FromArgb(7, 11, 20);
+        BackColor = Product.DarkBackground;
         MinimumSize = new Size(640, 420);
 
         // Open at a comfortable size on the monitor the pointer is on.
