@@ -1,9 +1,9 @@
 using System.Net;
 using System.IO.Pipes;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
+using System.Text;
+using System.Text.Json.Nodes;
 
 namespace Lorvoria.Desktop
 {
@@ -32,23 +32,23 @@ sealed class ApiClient
             Timeout = TimeSpan.FromSeconds(130),
         };
         _remember = true;
-        _http.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("OptaMeetDesktop", Version));
-        _http.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("(Windows)"));
+        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("OptaMeetDesktop", Version));
+        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("(Windows)"));
         _http.DefaultRequestHeaders.Add("X-Lorvoria-Client", "optameet-desktop");
 
         var saved = SessionStore.Load();
         if (saved != null) { Token = saved.Token; Email = saved.Email; FullySignedIn = true; }
     }
 
-    public record Result(int Status, System.Text.Json.Nodes.JsonNode? Data, string? Error);
+    public record Result(int Status, JsonNode? Data, string? Error);
 
-    public async Task<Result> SendAsync(string method, string path, System.Text.Json.Nodes.JsonNode? body, int timeoutSec = 30)
+    public async Task<Result> SendAsync(string method, string path, JsonNode? body, int timeoutSec = 30)
     {
         if (!path.StartsWith('/') || path.StartsWith("//") || path.Contains("://") || path.Contains(".."))
             return new Result(0, null, "Invalid path");
         using var req = new HttpRequestMessage(new HttpMethod(method.ToUpperInvariant()), "/api" + path);
-        if (!string.IsNullOrEmpty(Token)) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
-        if (body != null) req.Content = new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+        if (!string.IsNullOrEmpty(Token)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+        if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Clamp(timeoutSec, 5, 125)));
         HttpResponseMessage res;
         try
@@ -66,13 +66,13 @@ sealed class ApiClient
         using (res)
         {
         var raw = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
-        System.Text.Json.Nodes.JsonNode? json = null;
-        try { json = string.IsNullOrWhiteSpace(raw) ? null : System.Text.Json.Nodes.JsonNode.Parse(raw); } catch { /* non-JSON */ }
+        JsonNode? json = null;
+        try { json = string.IsNullOrWhiteSpace(raw) ? null : JsonNode.Parse(raw); } catch { /* non-JSON */ }
         int status = (int)res.StatusCode;
         if (status >= 400)
         {
             var detail = json?["detail"];
-            var error = detail is System.Text.Json.Nodes.JsonValue v ? v.ToString()
+            var error = detail is JsonValue v ? v.ToString()
                 : detail != null ? detail.ToJsonString()
                 : status == 429 ? "Too many requests. Wait a moment and try again."
                 : status >= 500 ? "Lorvoria had a problem handling that request. Try again shortly."
@@ -80,7 +80,7 @@ sealed class ApiClient
             if (status == 401 && !path.StartsWith("/auth/login")) SignOutLocal();
             return new Result(status, json, error);
         }
-        if (path.StartsWith("/auth/") && json is System.Text.Json.Nodes.JsonObject jo) AdoptSession(jo);
+        if (path.StartsWith("/auth/") && json is JsonObject jo) AdoptSession(jo);
         return new Result(status, json, null);
         }
     }
@@ -91,7 +91,7 @@ sealed class ApiClient
         if (!path.StartsWith('/') || path.StartsWith("//") || path.Contains("://") || path.Contains(".."))
             throw new InvalidOperationException("Invalid path");
         using var req = new HttpRequestMessage(HttpMethod.Get, "/api" + path);
-        if (!string.IsNullOrEmpty(Token)) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
+        if (!string.IsNullOrEmpty(Token)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         using var cts = new CancellationTokenSource(TimeSpan.FromHours(2));
         using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
         if (!res.IsSuccessStatusCode) throw new InvalidOperationException($"Download failed ({(int)res.StatusCode}).");
@@ -107,8 +107,8 @@ sealed class ApiClient
         Token = null; FullySignedIn = false;
         var ch = await SendAsync("GET", "/auth/challenge?purpose=login&email=" + Uri.EscapeDataString(email), null);
         if (ch.Error != null) return ch;
-        var payload = new System.Text.Json.Nodes.JsonObject { ["email"] = email, ["password"] = password };
-        var chObj = ch.Data as System.Text.Json.Nodes.JsonObject;
+        var payload = new JsonObject { ["email"] = email, ["password"] = password };
+        var chObj = ch.Data as JsonObject;
         var id = chObj?["challenge_id"]?.ToString() ?? "";
         if ((chObj?["require_captcha"]?.GetValue<bool>() ?? false) && id.Length > 0)
         {
@@ -129,7 +129,7 @@ sealed class ApiClient
         Span<byte> hash = stackalloc byte[32];
         for (long counter = 0; counter <= 50_000_000; counter++)
         {
-            SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{nonce}:{counter}"), hash);
+            SHA256.HashData(Encoding.UTF8.GetBytes($"{nonce}:{counter}"), hash);
             if (LeadingZeroBits(hash) >= difficulty) return counter;
         }
         return -1;
@@ -147,9 +147,9 @@ sealed class ApiClient
     }
 
     bool _remember;
-    void AdoptSession(System.Text.Json.Nodes.JsonObject o)
+    void AdoptSession(JsonObject o)
     {
-        if (o["token"] is not System.Text.Json.Nodes.JsonValue tv) return;
+        if (o["token"] is not JsonValue tv) return;
         var t = tv.ToString();
         if (t is not { Length: > 20 }) return;
         Token = t;
@@ -161,7 +161,7 @@ sealed class ApiClient
 
     public async Task SignOutAsync()
     {
-        if (Token != null) { try { await SendAsync("POST", "/auth/logout", new System.Text.Json.Nodes.JsonObject(), 10); } catch { } }
+        if (Token != null) { try { await SendAsync("POST", "/auth/logout", new JsonObject(), 10); } catch { } }
         SignOutLocal();
     }
 
