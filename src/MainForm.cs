@@ -475,10 +475,9 @@ internal sealed class MainForm : Form
     {
         width = Math.Min(width, screen.Width - 40);
         height = Math.Min(height, screen.Height - 40);
-        var bounds = slim
+        Bounds = slim
             ? new Rectangle(screen.Right - width - 24, screen.Y + (screen.Height - height) / 2, width, height)
             : new Rectangle(screen.X + (screen.Width - width) / 2, screen.Y + (screen.Height - height) / 2, width, height);
-        Bounds = bounds;
     }
 
     private void KeepBounds(string layout)
@@ -657,17 +656,17 @@ internal sealed class MainForm : Form
                 start = redirect;
         }
 
-        var w2 = new MeetWindow(start, meeting.AbsoluteUri, this);
-        _meetings[key] = w2;
-        w2.FormClosed += (_, _) =>
+        var window = new MeetWindow(start, meeting.AbsoluteUri, this);
+        _meetings[key] = window;
+        window.FormClosed += (_, _) =>
         {
             _meetings.Remove(key);
             Post(new JsonObject { ["event"] = "meetingClosed" });
             if (AutoSaveRecordings && _sync != null)
-                System.Threading.Tasks.Task.Delay(8000)
+                Task.Delay(8000)
                     .ContinueWith(_ => BeginInvoke(new Action(async () => await _sync.RunAsync())));
         };
-        w2.Show();
+        window.Show();
     }
 
     internal void ShowDashboard()
