@@ -231,6 +231,10 @@ static class Program
     internal static void ListenForOtherInstances(MainForm main)
     {
         var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+        // A second launch can come while this app is still starting: its window is waited for.
+        var ready = new ManualResetEventSlim();
+        main.HandleCreated += (_, _) => ready.Set();
+        if (main.IsHandleCreated) ready.Set();
         new Thread(() =>
         {
             while (true)
@@ -238,6 +242,7 @@ static class Program
                 pipe.WaitForConnection();
                 pipe.ReadByte();
                 pipe.Disconnect();
+                ready.Wait();
                 main.BeginInvoke(new Action(main.BringToFrontFromOtherInstance));
             }
         }) { IsBackground = true }.Start();

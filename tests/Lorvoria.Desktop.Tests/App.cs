@@ -75,9 +75,9 @@ sealed class Page
         Core = Ui.Core(main);
     }
 
-    public static Page Open() => new(Ui.Run(() =>
+    public static Page Open(MainForm? made = null) => new(Ui.Run(() =>
     {
-        var main = new MainForm(false);
+        var main = made ?? new MainForm(false);
         main.Show();
         return main;
     }));

@@ -6,18 +6,27 @@ public class StartTests
 {
     public StartTests() => Ui.Clean();
 
+    static void SecondStart(string meeting)
+    {
+        var second = Process.Start(new ProcessStartInfo("mono",
+            $"\"{Path.Combine(AppContext.BaseDirectory, "OptaMeet.exe")}\" optameet://open?url=https%3A%2F%2Fapp.lorvoria.com%2Fm%2F{meeting}") { UseShellExecute = false })!;
+        Assert.True(second.WaitForExit(30_000));
+    }
+
     [Fact]
     public void SecondStartHandsItsLinkToTheRunningApp()
     {
-        var page = Page.Open();
+        // The first app is still starting: its window isn't made yet.
+        var main = Ui.Run(() => new MainForm(false));
+        Program.ListenForOtherInstances(main);
+        SecondStart("abc");
+
+        var page = Page.Open(main);
         page.Call("meetInfo");
-        Program.ListenForOtherInstances(page.Main);
-
-        var second = Process.Start(new ProcessStartInfo("mono",
-            $"\"{Path.Combine(AppContext.BaseDirectory, "OptaMeet.exe")}\" optameet://open?url=https%3A%2F%2Fapp.lorvoria.com%2Fm%2Fabc") { UseShellExecute = false })!;
-        Assert.True(second.WaitForExit(30_000));
-
         page.WaitEvent("openLink", e => e["url"]?.ToString() == "https://app.lorvoria.com/m/abc");
+
+        SecondStart("xyz");
+        page.WaitEvent("openLink", e => e["url"]?.ToString() == "https://app.lorvoria.com/m/xyz");
         Assert.False(File.Exists(AppPaths.PendingOpen));
     }
 
