@@ -77,7 +77,7 @@ internal sealed class Updater
         {
             if (_manifest is null || Latest is null) await CheckAsync();
             if (!Available || _manifest is null || Latest is null)
-                throw new InvalidOperationException("OptaMeet is up to date.");
+                throw new InvalidOperationException(_manifest is null ? Error : "OptaMeet is up to date.");
             if (ReadyInstaller is not null) return ReadyInstaller;
 
             Downloading = true;

@@ -16,6 +16,11 @@ public class UpdateTests
         Assert.Equal("The update link isn't an Lorvoria address.", page.Error("installUpdate"));
         Assert.False(page.Call("updateStatus")!["ready"]!.GetValue<bool>());
         Assert.True(Ui.Run(() => page.Main.Visible)); // nothing launched, the app stays
+
+        var manifest = Environment.GetEnvironmentVariable("LORVORIA_UPDATES");
+        Environment.SetEnvironmentVariable("LORVORIA_UPDATES", "http://127.0.0.1:9/latest.json"); // offline
+        try { Assert.Equal("Couldn't check for updates. Check your internet connection.", Page.Open().Error("installUpdate")); }
+        finally { Environment.SetEnvironmentVariable("LORVORIA_UPDATES", manifest); }
     }
 
     [Fact]
