@@ -654,6 +654,8 @@ internal sealed class MainForm : Form
             // Only our own server's address is followed.
             if (r.Error == null && redirect != null && MeetWeb.IsServer(redirect))
                 start = redirect;
+            // The same meeting may have been opened while this one waited for its sign-in.
+            if (_meetings.TryGetValue(key, out existing) && !existing.IsDisposed) { existing.Activate(); return; }
         }
 
         var window = new MeetWindow(start, meeting.AbsoluteUri, this);

@@ -27,6 +27,10 @@ public class MeetingTests
     public void JoiningHandsTheSignInOverAndOpensOneWindowPerMeeting()
     {
         var page = Page.Open().SignIn();
+        // Twice at once: the second join comes while the first waits for its sign-in hand-over.
+        var twice = Enumerable.Range(1, 2).Select(id => new JsonObject { ["id"] = id, ["op"] = "joinMeeting", ["args"] = new JsonObject { ["url"] = Meeting } }.ToJsonString()).ToList();
+        Ui.Run(() => twice.ForEach(page.Core.PostFromPage));
+        Ui.WaitFor(() => page.Posted.Count(p => p["id"]?.GetValue<int>() is 1 or 2) == 2);
         var core = Join(page);
         Assert.StartsWith("https://app.lorvoria.com/sso?code=", Ui.Run(() => core.Source));
         Assert.Contains("next=%2Fm%2Fabc", Ui.Run(() => core.Source));
