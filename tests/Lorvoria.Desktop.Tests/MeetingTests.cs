@@ -116,5 +116,21 @@ public class MeetingTests
         Ui.WaitFor(() => player.After == 2);
         Assert.Equal(new Point(screen.X + screen.Width / 2, screen.Y + screen.Height / 2), Ui.Run(() => Cursor.Position));
         player.Stop();
+
+        // In a meeting, a share that ends before the app has found it leaves nothing to play into.
+        var core = Join(Page.Open());
+        key = "key" + Guid.NewGuid().ToString("N");
+        FromMeeting(core, new { op = "control", key });
+        Ui.Run(() =>
+        {
+            FromMeeting(core, new { op = "shareStarted", kind = "monitor", label = "screen:0", w = screen.Width, h = screen.Height });
+            FromMeeting(core, new { op = "shareEnded" });
+        });
+        Thread.Sleep(500);
+        var meetingPlayer = (ControlPlayer)typeof(MeetWindow).GetField("_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(Assert.Single(Ui.Windows<MeetWindow>()))!;
+        Remote(0.25, 0.25);
+        Ui.WaitFor(() => meetingPlayer.After == 1);
+        Assert.Equal(new Point(screen.X + screen.Width / 2, screen.Y + screen.Height / 2), Ui.Run(() => Cursor.Position));
     }
 }
