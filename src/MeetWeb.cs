@@ -48,6 +48,8 @@ internal static class MeetWeb
     } catch (e) {}
   };
   var feedAll = function () {
+    // A connection the page closed itself fires no state change, so it leaves the list here.
+    peers = peers.filter(function (pc) { return pc.connectionState !== "closed"; });
     peers.forEach(function (pc) {
       try { pc.getReceivers().forEach(function (r) { feed(r.track); }); } catch (e) {}
     });
